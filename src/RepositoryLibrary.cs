@@ -1,0 +1,86 @@
+namespace Sellerix.DAL.Repositories.Core;
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using DbHelper;
+using IRepositories.Core;
+using Microsoft.EntityFrameworkCore;
+
+public class RepositoryLibrary<T, TIBaseContext, TIRepository>
+    : IBaseRepositoryLibrary<TIBaseContext, TIRepository>, IBaseRepositoryLibrary<TIRepository>
+    where T : TIBaseContext, IEFDbContext, IDisposable, new()
+    where TIBaseContext : IReadOnlyBaseDbContext
+    where TIRepository : IRepository
+{
+    public TIBaseContext BaseContext => Context;
+
+    public T Context { get; }
+
+    private readonly Dictionary<Type, IRepository> _cache = new();
+
+    private Type[] _repoTypes;
+
+    public RepositoryLibrary()
+        : this(new T())
+    {
+    }
+
+    public RepositoryLibrary(T context)
+    {
+        Context = context;
+    }
+
+    public TRepository Get<TRepository>()
+        where TRepository : TIRepository
+    {
+        // One instance per requested interface type is cached, so repeated calls share the same
+        // repository and context.
+        if (_cache.TryGetValue(typeof(TRepository), out var dataType))
+        {
+            return (TRepository)dataType;
+        }
+
+        var baseDataType = (IRepository)GetBaseRepository<TRepository>();
+        Add<TRepository>(baseDataType);
+        return (TRepository)baseDataType;
+    }
+
+    public string GetTableName<TEntity>()
+        where TEntity : class =>
+        Context.Set<TEntity>()
+            .EntityType.GetTableName();
+
+    private void Add<TEntity>(IRepository baseDataType) => _cache.Add(typeof(TEntity), baseDataType);
+
+    private BaseRepository GetBaseRepository<TRepository>()
+        where TRepository : IRepository
+    {
+        // The candidate type list is built once, from the first requested interface, and reused
+        // for every later request; only concrete classes implementing IRepository are kept.
+        _repoTypes ??= GetTypes<TRepository>().Where(t =>
+                typeof(IRepository).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract)
+            .ToArray();
+        // The first matching class wins, so two implementations of one interface resolve by
+        // assembly type order.
+        var repoType = _repoTypes.FirstOrDefault(myType => typeof(TRepository).IsAssignableFrom(myType));
+        if (repoType == null)
+        {
+            throw new Exception("There are no repository that implements " + typeof(TRepository).Name + ".");
+        }
+
+        // The matched class needs a public parameterless constructor and must derive from
+        // BaseRepository, or creation or the cast throws.
+        BaseRepository newRepo = (BaseRepository)Activator.CreateInstance(repoType);
+        newRepo.Init(Context);
+        return newRepo;
+    }
+
+    /// <summary>
+    /// Scans only the assembly declaring the runtime library type; override to search elsewhere.
+    /// </summary>
+    protected virtual Type[] GetTypes<TRepository>()
+        where TRepository : IRepository =>
+        GetType().Assembly.GetTypes();
+}

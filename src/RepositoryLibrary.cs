@@ -54,7 +54,7 @@ public class RepositoryLibrary<T, TIBaseContext, TIRepository>
 
     private void Add<TEntity>(IRepository baseDataType) => _cache.Add(typeof(TEntity), baseDataType);
 
-    private BaseRepository GetBaseRepository<TRepository>()
+    private BaseRepositories.BaseRepository GetBaseRepository<TRepository>()
         where TRepository : IRepository
     {
         // The candidate type list is built once, from the first requested interface, and reused
@@ -70,10 +70,9 @@ public class RepositoryLibrary<T, TIBaseContext, TIRepository>
             throw new Exception("There are no repository that implements " + typeof(TRepository).Name + ".");
         }
 
-        // The matched class needs a public parameterless constructor and must derive from
-        // BaseRepository, or creation or the cast throws.
-        BaseRepository newRepo = (BaseRepository)Activator.CreateInstance(repoType);
-        newRepo.Init(Context);
+        // The matched class needs a public constructor taking the context and must derive from
+        // BaseRepositories.BaseRepository, or creation or the cast throws.
+        BaseRepositories.BaseRepository newRepo = (BaseRepositories.BaseRepository)Activator.CreateInstance(repoType, Context)!;
         return newRepo;
     }
 

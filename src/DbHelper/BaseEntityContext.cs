@@ -36,8 +36,9 @@ namespace Sellerix.DAL.Repositories.Core.DbHelper
             catch (Exception ex)
             {
                 // Rethrows with the message only, so callers lose the original exception type,
-                // inner exception and stack trace.
-                throw new Exception(ex.Message);
+                // inner exception and stack trace; where Entity Framework wraps the provider's
+                // error, the message is the provider's.
+                throw new Exception((ex.InnerException ?? ex).Message);
             }
         }
 

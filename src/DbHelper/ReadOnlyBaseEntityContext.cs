@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.Extensions.Logging;
 using Sellerix.DAL.IRepositories.Core;
+using Sellerix.DAL.Repositories.Core.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,6 +24,8 @@ namespace Sellerix.DAL.Repositories.Core.DbHelper
         /// uses a null-conditional invoke.
         /// </summary>
         public Action<string> Log { get; }
+
+        private CommandInterceptor? _commandInterceptor;
 
         /// <summary>
         /// Turns named values into provider-specific parameter objects; each concrete context
@@ -49,6 +52,22 @@ namespace Sellerix.DAL.Repositories.Core.DbHelper
             // when Log was never assigned.
             if (Logger != null && Logger.IsEnabled(LogLevel.Debug))
                 optionsBuilder.LogTo(delegate (string s) { Log?.Invoke(s); }, LogLevel.Debug);
+
+            // The interceptor logs through Logger, so it is only registered for a context that has one.
+            if (Logger != null && CommandInterceptorSettings.IsEnable(Logger))
+                optionsBuilder.AddInterceptors(_commandInterceptor = new CommandInterceptor(GetType().Name, Logger));
+        }
+
+        public override void Dispose()
+        {
+            _commandInterceptor?.LogDiagnosticString();
+            base.Dispose();
+        }
+
+        public override ValueTask DisposeAsync()
+        {
+            _commandInterceptor?.LogDiagnosticString();
+            return base.DisposeAsync();
         }
 
         public int ExecuteSql(string sql, params object[] parameters)

@@ -43,7 +43,7 @@ public class SqlTests() : DatabaseTest("sql")
         {
             context.ExecuteSql("SELECT 1");
             context.ExecuteSql("SELECT 2");
-            context.ExecuteSql("SELECT pg_sleep(0.2)");
+            context.ExecuteSql("SELECT pg_sleep(0.3)");
         }
 
         var slow = Assert.Single(logger.Entries, e => e.Level == LogLevel.Error && e.Message.Contains("SELECT p"));

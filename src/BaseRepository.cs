@@ -38,10 +38,10 @@ namespace Sellerix.DAL.Repositories.Core
             }
             catch (Exception ex)
             {
-                // Logged, not rethrown: callers return normally even when the work was rolled
-                // back.
+                // Logged and rethrown, so callers learn that the work was rolled back.
                 InternalLog.Log.ByLevel(LogLevel.Error, ex);
                 scope.Dispose();
+                throw;
             }
         }
     }

@@ -6,11 +6,11 @@ namespace Repositories.Core.Tests;
 
 public class ScopeTests() : DatabaseTest("scope")
 {
-    /// <summary>Work that returns is committed; work that saves and then throws is rolled back and not rethrown.</summary>
+    /// <summary>Work that returns is committed; work that saves and then throws is rolled back and rethrown.</summary>
     private void CommitsOrRollsBack(Action<Action<BaseEntityContext>> run, int key, Exception failure)
     {
         run(context => { context.Add(new Item { K1 = key }); context.SaveChanges(); });
-        run(context => { context.Add(new Item { K1 = key + 1 }); context.SaveChanges(); throw failure; });
+        Assert.Same(failure, Assert.ThrowsAny<Exception>(() => run(context => { context.Add(new Item { K1 = key + 1 }); context.SaveChanges(); throw failure; })));
         Assert.True(Stored(key));
         Assert.False(Stored(key + 1));
     }

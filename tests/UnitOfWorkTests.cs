@@ -28,8 +28,8 @@ public class UnitOfWorkTests() : DatabaseTest("unit_of_work")
         r.UnitOfWork.SaveChanges();
         r = new OneKeyRepository(NewContext());
         r.Add(new Item { K1 = 4 });
-        var error = Assert.Throws<Exception>(() => r.UnitOfWork.SaveChanges());
-        Assert.Contains("duplicate key value violates unique constraint", error.Message);
+        var error = Assert.Throws<DbUpdateException>(() => r.UnitOfWork.SaveChanges());
+        Assert.Contains("duplicate key value violates unique constraint", error.InnerException!.Message);
     }
 
     [Fact]

@@ -33,8 +33,8 @@ namespace Sellerix.DAL.Repositories.Core.BaseRepositories
 
         /// <summary>
         /// Runs the action inside an ambient System.Transactions scope. An exception is logged and
-        /// not rethrown, and the scope ends without Complete, so the work is not committed and the
-        /// caller gets no error.
+        /// rethrown, and the scope ends without Complete, so the work is not committed and the
+        /// caller gets the error.
         /// </summary>
         protected static void CustomTransactionScope(Action<BaseEntityContext> action, BaseEntityContext entity, ILogger logger)
         {
@@ -52,6 +52,7 @@ namespace Sellerix.DAL.Repositories.Core.BaseRepositories
                 // Disposing again is harmless; the using declaration disposes the scope at the end
                 // of the method anyway.
                 transaction.Dispose();
+                throw;
             }
         }
 

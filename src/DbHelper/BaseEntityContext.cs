@@ -35,10 +35,9 @@ namespace Sellerix.DAL.Repositories.Core.DbHelper
             }
             catch (Exception ex)
             {
-                // Rethrows with the message only, so callers lose the original exception type,
-                // inner exception and stack trace; where Entity Framework wraps the provider's
-                // error, the message is the provider's.
-                throw new Exception((ex.InnerException ?? ex).Message);
+                // Rethrows the original exception, so callers keep its type, inner exception (the
+                // provider's error) and stack trace.
+                throw;
             }
         }
 

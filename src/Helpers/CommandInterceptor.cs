@@ -38,8 +38,8 @@ namespace Sellerix.DAL.Repositories.Core.Helpers
 
         }
         /// <summary>
-        /// The logger may be null through the single-argument constructor. The slow-query check
-        /// tolerates that, but LogDiagnosticString and the settings lookup do not.
+        /// The logger may be null through the single-argument constructor. The slow-query check and
+        /// LogDiagnosticString tolerate that, but the settings lookup does not.
         /// </summary>
         public CommandInterceptor(string contextName, ILogger<ReadOnlyBaseEntityContext> logger)
         {
@@ -106,9 +106,8 @@ namespace Sellerix.DAL.Repositories.Core.Helpers
         public void LogDiagnosticString()
         {
             var logLevel = GetQueryCountDiagnosticString(out Microsoft.Extensions.Logging.LogLevel logLevelDef);
-            // Skips building the log entry when that level is disabled. This throws if the
-            // interceptor was built without a logger.
-            if (_logger.IsEnabled(logLevelDef))
+            // Skips building the log entry when there is no logger or that level is disabled.
+            if (_logger != null && _logger.IsEnabled(logLevelDef))
             {
                 _logger.Log(logLevelDef, logLevel);
             }
@@ -117,8 +116,8 @@ namespace Sellerix.DAL.Repositories.Core.Helpers
         #region Interseptors
 
         /// <summary>
-        /// Command creation also opens a timer and, through CommandCreated, adds one to the count.
-        /// An executed query therefore counts twice: once for creation and once for execution.
+        /// Command creation also opens a timer, which CommandCreated drops without counting, so an
+        /// executed query counts once, for its execution.
         /// </summary>
         public override InterceptionResult<DbCommand> CommandCreating(CommandCorrelatedEventData eventData, InterceptionResult<DbCommand> result)
         {
@@ -128,7 +127,7 @@ namespace Sellerix.DAL.Repositories.Core.Helpers
 
         public override DbCommand CommandCreated(CommandEndEventData eventData, DbCommand result)
         {
-            OnExecuted(result, eventData.CommandId);
+            _stopwatches.TryRemove(eventData.CommandId, out _);
             return base.CommandCreated(eventData, result);
         }
 

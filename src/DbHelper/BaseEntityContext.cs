@@ -33,7 +33,7 @@ namespace Sellerix.DAL.Repositories.Core.DbHelper
             {
                 return base.SaveChanges();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Rethrows the original exception, so callers keep its type, inner exception (the
                 // provider's error) and stack trace.

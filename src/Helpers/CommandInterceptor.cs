@@ -98,22 +98,21 @@ namespace Sellerix.DAL.Repositories.Core.Helpers
         [Obsolete("Please use method 'LogDiagnosticString' instead")]
         public void Log()
         {
-            // Despite its name, this variable holds the message, and logLevelDef holds the level.
-            var logLevel = GetQueryCountDiagnosticString(out Sellerix.Logger.LogLevel logLevelDef);
-            InternalLog.Log.ByLevel(logLevelDef, logLevel);
+            var message = GetQueryCountDiagnosticString(out Sellerix.Logger.LogLevel logLevel);
+            InternalLog.Log.ByLevel(logLevel, message);
         }
 
         public void LogDiagnosticString()
         {
-            var logLevel = GetQueryCountDiagnosticString(out Microsoft.Extensions.Logging.LogLevel logLevelDef);
+            var message = GetQueryCountDiagnosticString(out Microsoft.Extensions.Logging.LogLevel logLevel);
             // Skips building the log entry when there is no logger or that level is disabled.
-            if (_logger != null && _logger.IsEnabled(logLevelDef))
+            if (_logger != null && _logger.IsEnabled(logLevel))
             {
-                _logger.Log(logLevelDef, logLevel);
+                _logger.Log(logLevel, message);
             }
         }
 
-        #region Interseptors
+        #region Interceptors
 
         /// <summary>
         /// Command creation also opens a timer, which CommandCreated drops without counting, so an

@@ -8,26 +8,26 @@ using DbHelper;
 using IRepositories.Core;
 using Microsoft.EntityFrameworkCore;
 
-public class RepositoryLibrary<T, TIBaseContext, TIRepository>
+public class RepositoryLibrary<TContext, TIBaseContext, TIRepository>
     : IBaseRepositoryLibrary<TIBaseContext, TIRepository>, IBaseRepositoryLibrary<TIRepository>
-    where T : TIBaseContext, IEFDbContext, IDisposable, new()
+    where TContext : TIBaseContext, IEFDbContext, IDisposable, new()
     where TIBaseContext : IReadOnlyBaseDbContext
     where TIRepository : IRepository
 {
     public TIBaseContext BaseContext => Context;
 
-    public T Context { get; }
+    public TContext Context { get; }
 
     private readonly Dictionary<Type, IRepository> _cache = new();
 
     private Type[] _repoTypes;
 
     public RepositoryLibrary()
-        : this(new T())
+        : this(new TContext())
     {
     }
 
-    public RepositoryLibrary(T context)
+    public RepositoryLibrary(TContext context)
     {
         Context = context;
     }
@@ -37,14 +37,14 @@ public class RepositoryLibrary<T, TIBaseContext, TIRepository>
     {
         // One instance per requested interface type is cached, so repeated calls share the same
         // repository and context.
-        if (_cache.TryGetValue(typeof(TRepository), out var dataType))
+        if (_cache.TryGetValue(typeof(TRepository), out var cached))
         {
-            return (TRepository)dataType;
+            return (TRepository)cached;
         }
 
-        var baseDataType = (IRepository)GetBaseRepository<TRepository>();
-        Add<TRepository>(baseDataType);
-        return (TRepository)baseDataType;
+        IRepository repository = GetBaseRepository<TRepository>();
+        Add<TRepository>(repository);
+        return (TRepository)repository;
     }
 
     public string GetTableName<TEntity>()
@@ -52,7 +52,7 @@ public class RepositoryLibrary<T, TIBaseContext, TIRepository>
         Context.Set<TEntity>()
             .EntityType.GetTableName();
 
-    private void Add<TEntity>(IRepository baseDataType) => _cache.Add(typeof(TEntity), baseDataType);
+    private void Add<TRepository>(IRepository repository) => _cache.Add(typeof(TRepository), repository);
 
     private BaseRepositories.BaseRepository GetBaseRepository<TRepository>()
         where TRepository : IRepository
@@ -64,7 +64,7 @@ public class RepositoryLibrary<T, TIBaseContext, TIRepository>
             .ToArray();
         // The first matching class wins, so two implementations of one interface resolve by
         // assembly type order.
-        var repoType = _repoTypes.FirstOrDefault(myType => typeof(TRepository).IsAssignableFrom(myType));
+        var repoType = _repoTypes.FirstOrDefault(t => typeof(TRepository).IsAssignableFrom(t));
         if (repoType == null)
         {
             throw new Exception("There are no repository that implements " + typeof(TRepository).Name + ".");
@@ -72,8 +72,7 @@ public class RepositoryLibrary<T, TIBaseContext, TIRepository>
 
         // The matched class needs a public constructor taking the context and must derive from
         // BaseRepositories.BaseRepository, or creation or the cast throws.
-        BaseRepositories.BaseRepository newRepo = (BaseRepositories.BaseRepository)Activator.CreateInstance(repoType, Context)!;
-        return newRepo;
+        return (BaseRepositories.BaseRepository)Activator.CreateInstance(repoType, Context)!;
     }
 
     /// <summary>

@@ -153,14 +153,13 @@ namespace Sellerix.DAL.Repositories.Core.DbHelper
 
             var strategy = Database.CreateExecutionStrategy();
 
-            var result = await strategy.ExecuteAsync(
+            return await strategy.ExecuteAsync(
                 async ct =>
                 {
-                    var transaction = await Database.BeginTransactionAsync(IsolationLevel.ReadCommitted, ct);
                     // Stored in the field so that CommitTransactionAsync and
                     // RollbackTransactionAsync, which act only on the current transaction, apply
                     // to this one.
-                    _currentTransaction = transaction;
+                    _currentTransaction = await Database.BeginTransactionAsync(IsolationLevel.ReadCommitted, ct);
 
                     try
                     {
@@ -171,13 +170,12 @@ namespace Sellerix.DAL.Repositories.Core.DbHelper
                         await CommitTransactionAsync(_currentTransaction!.TransactionId);
                         return result;
                     }
-                    catch (Exception error)
+                    catch
                     {
                         await RollbackTransactionAsync();
                         throw;
                     }
                 }, cancellationToken);
-            return result;
         }
 
 

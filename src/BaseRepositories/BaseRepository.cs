@@ -249,7 +249,7 @@ namespace Sellerix.DAL.Repositories.Core.BaseRepositories
 
         #endregion
 
-        #region FindOnCreate
+        #region FindOrCreate
 
         [Obsolete("Please use 'FindOrCreateAsync'")]
         public TEntry FindOrCreate(TPk1 pk1, TPk2 pk2, TPk3 pk3, TPk4 pk4, TPk5 pk5)
@@ -394,7 +394,7 @@ namespace Sellerix.DAL.Repositories.Core.BaseRepositories
 
         #endregion
 
-        #region FindOnCreate
+        #region FindOrCreate
 
         [Obsolete("Please use 'FindOrCreateAsync'")]
         public TEntry FindOrCreate(TPk1 pk1, TPk2 pk2, TPk3 pk3, TPk4 pk4)

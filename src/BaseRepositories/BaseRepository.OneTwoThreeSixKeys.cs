@@ -24,8 +24,7 @@ public abstract class BaseRepository<TEntry, TPk>(BaseEntityContext dbContext) :
         // The query is built from ByPk and runs in the database; entries added to the context but
         // not yet saved are not seen here.
         var query = QueryByPk(pk);
-        bool exist = query.Any();
-        return exist;
+        return query.Any();
     }
 
     #endregion
@@ -40,8 +39,7 @@ public abstract class BaseRepository<TEntry, TPk>(BaseEntityContext dbContext) :
         var query = QueryByPk(pk);
         // A null token falls back to CancellationToken.None, so a caller who passes nothing gets a
         // query that cannot be cancelled.
-        var task = query.AnyAsync(cancellationToken ?? CancellationToken.None);
-        return task;
+        return query.AnyAsync(cancellationToken ?? CancellationToken.None);
     }
 
     #endregion
@@ -60,8 +58,7 @@ public abstract class BaseRepository<TEntry, TPk>(BaseEntityContext dbContext) :
         var query = QueryByPk(pk);
         // Returns how many stored rows match ByPk; more than one means the key predicate does not
         // select a single row.
-        int count = query.Count();
-        return count;
+        return query.Count();
     }
 
     #endregion
@@ -74,8 +71,7 @@ public abstract class BaseRepository<TEntry, TPk>(BaseEntityContext dbContext) :
     /// </summary>
     public Task<int> CountAsync(TPk pk, CancellationToken? cancellationToken = default) {
         var query = QueryByPk(pk);
-        var task = query.CountAsync(cancellationToken ?? CancellationToken.None);
-        return task;
+        return query.CountAsync(cancellationToken ?? CancellationToken.None);
     }
 
     #endregion
@@ -100,8 +96,7 @@ public abstract class BaseRepository<TEntry, TPk>(BaseEntityContext dbContext) :
 
         // If several rows match, only the first comes back, with no ordering applied, so the row
         // picked is not fixed.
-        var item = query.FirstOrDefault();
-        return item;
+        return query.FirstOrDefault();
     }
 
     #endregion
@@ -118,8 +113,7 @@ public abstract class BaseRepository<TEntry, TPk>(BaseEntityContext dbContext) :
             query = query.AsNoTracking();
         }
 
-        var task = query.FirstOrDefaultAsync(cancellationToken ?? CancellationToken.None);
-        return task;
+        return query.FirstOrDefaultAsync(cancellationToken ?? CancellationToken.None);
     }
 
     #endregion
@@ -134,8 +128,7 @@ public abstract class BaseRepository<TEntry, TPk>(BaseEntityContext dbContext) :
     /// </summary>
     private TEntry? FindAdded(TPk pk) {
         var query = QueryAddedByPk(pk);
-        var item = query.FirstOrDefault();
-        return item;
+        return query.FirstOrDefault();
     }
 
 
@@ -254,8 +247,7 @@ public abstract class BaseRepository<TEntry, TPk>(BaseEntityContext dbContext) :
     /// FindAll.
     /// </summary>
     protected virtual TEntry CreateDefault(TPk pk) {
-        var item = Add(new TEntry());
-        return item;
+        return Add(new TEntry());
     }
 
     #endregion
@@ -274,13 +266,11 @@ public abstract class BaseRepository<TEntry, TPk>(BaseEntityContext dbContext) :
         var predicate = ByPk(pk).Compile();
         // Lazy: the predicate runs only when the result is enumerated, which FindAdded does at
         // once with FirstOrDefault.
-        var query = Added().Where(predicate);
-        return query;
+        return Added().Where(predicate);
     }
 
     private IQueryable<TEntry> QueryByPk(TPk pk) {
-        var query = DbSet.Where(ByPk(pk));
-        return query;
+        return DbSet.Where(ByPk(pk));
     }
 
     #endregion
@@ -303,8 +293,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3, TPk4, TPk5, TPk6>
     [Obsolete("Please use 'AnyAsync'")]
     public bool Any(TPk1 pk1, TPk2 pk2, TPk3 pk3, TPk4 pk4, TPk5 pk5, TPk6 pk6) {
         var query = QueryByPk(pk1, pk2, pk3, pk4, pk5, pk6);
-        bool exist = query.Any();
-        return exist;
+        return query.Any();
     }
 
     #endregion
@@ -317,8 +306,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3, TPk4, TPk5, TPk6>
     /// </summary>
     public Task<bool> AnyAsync(TPk1 pk1, TPk2 pk2, TPk3 pk3, TPk4 pk4, TPk5 pk5, TPk6 pk6, CancellationToken? cancellationToken = default) {
         var query = QueryByPk(pk1, pk2, pk3, pk4, pk5, pk6);
-        var task = query.AnyAsync(cancellationToken ?? CancellationToken.None);
-        return task;
+        return query.AnyAsync(cancellationToken ?? CancellationToken.None);
     }
 
     #endregion
@@ -335,8 +323,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3, TPk4, TPk5, TPk6>
     [Obsolete("Please use 'CountAsync'")]
     public int Count(TPk1 pk1, TPk2 pk2, TPk3 pk3, TPk4 pk4, TPk5 pk5, TPk6 pk6) {
         var query = QueryByPk(pk1, pk2, pk3, pk4, pk5, pk6);
-        int count = query.Count();
-        return count;
+        return query.Count();
     }
 
     #endregion
@@ -349,8 +336,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3, TPk4, TPk5, TPk6>
     /// </summary>
     public Task<int> CountAsync(TPk1 pk1, TPk2 pk2, TPk3 pk3, TPk4 pk4, TPk5 pk5, TPk6 pk6, CancellationToken? cancellationToken = default) {
         var query = QueryByPk(pk1, pk2, pk3, pk4, pk5, pk6);
-        var task = query.CountAsync(cancellationToken ?? CancellationToken.None);
-        return task;
+        return query.CountAsync(cancellationToken ?? CancellationToken.None);
     }
 
     #endregion
@@ -371,8 +357,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3, TPk4, TPk5, TPk6>
             query = query.AsNoTracking();
         }
 
-        var item = query.FirstOrDefault();
-        return item;
+        return query.FirstOrDefault();
     }
 
     #endregion
@@ -389,8 +374,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3, TPk4, TPk5, TPk6>
             query = query.AsNoTracking();
         }
 
-        var task = query.FirstOrDefaultAsync(cancellationToken ?? CancellationToken.None);
-        return task;
+        return query.FirstOrDefaultAsync(cancellationToken ?? CancellationToken.None);
     }
 
     #endregion
@@ -404,8 +388,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3, TPk4, TPk5, TPk6>
     /// </summary>
     private TEntry? FindAdded(TPk1 pk1, TPk2 pk2, TPk3 pk3, TPk4 pk4, TPk5 pk5, TPk6 pk6) {
         var query = QueryAddedByPk(pk1, pk2, pk3, pk4, pk5, pk6);
-        var item = query.FirstOrDefault();
-        return item;
+        return query.FirstOrDefault();
     }
 
 
@@ -511,8 +494,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3, TPk4, TPk5, TPk6>
     /// The keys are ignored here; the entry gets only what the parameterless constructor sets.
     /// </summary>
     protected virtual TEntry CreateDefault(TPk1 pk1, TPk2 pk2, TPk3 pk3, TPk4 pk4, TPk5 pk5, TPk6 pk6) {
-        var item = Add(new TEntry());
-        return item;
+        return Add(new TEntry());
     }
 
     #endregion
@@ -527,13 +509,11 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3, TPk4, TPk5, TPk6>
 
     private IEnumerable<TEntry> QueryAddedByPk(TPk1 pk1, TPk2 pk2, TPk3 pk3, TPk4 pk4, TPk5 pk5, TPk6 pk6) {
         var predicate = ByPk(pk1, pk2, pk3, pk4, pk5, pk6).Compile();
-        var query = Added().Where(predicate);
-        return query;
+        return Added().Where(predicate);
     }
 
     private IQueryable<TEntry> QueryByPk(TPk1 pk1, TPk2 pk2, TPk3 pk3, TPk4 pk4, TPk5 pk5, TPk6 pk6) {
-        var query = DbSet.Where(ByPk(pk1, pk2, pk3, pk4, pk5, pk6));
-        return query;
+        return DbSet.Where(ByPk(pk1, pk2, pk3, pk4, pk5, pk6));
     }
 
     #endregion
@@ -555,8 +535,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3>(BaseEntityContext
     [Obsolete("Please use 'AnyAsync'")]
     public bool Any(TPk1 pk1, TPk2 pk2, TPk3 pk3) {
         var query = QueryByPk(pk1, pk2, pk3);
-        bool exist = query.Any();
-        return exist;
+        return query.Any();
     }
 
     #endregion
@@ -569,8 +548,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3>(BaseEntityContext
     /// </summary>
     public Task<bool> AnyAsync(TPk1 pk1, TPk2 pk2, TPk3 pk3, CancellationToken? cancellationToken = default) {
         var query = QueryByPk(pk1, pk2, pk3);
-        var task = query.AnyAsync(cancellationToken ?? CancellationToken.None);
-        return task;
+        return query.AnyAsync(cancellationToken ?? CancellationToken.None);
     }
 
     #endregion
@@ -587,8 +565,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3>(BaseEntityContext
     [Obsolete("Please use 'CountAsync'")]
     public int Count(TPk1 pk1, TPk2 pk2, TPk3 pk3) {
         var query = QueryByPk(pk1, pk2, pk3);
-        int count = query.Count();
-        return count;
+        return query.Count();
     }
 
     #endregion
@@ -601,8 +578,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3>(BaseEntityContext
     /// </summary>
     public Task<int> CountAsync(TPk1 pk1, TPk2 pk2, TPk3 pk3, CancellationToken? cancellationToken = default) {
         var query = QueryByPk(pk1, pk2, pk3);
-        var task = query.CountAsync(cancellationToken ?? CancellationToken.None);
-        return task;
+        return query.CountAsync(cancellationToken ?? CancellationToken.None);
     }
 
     #endregion
@@ -623,8 +599,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3>(BaseEntityContext
             query = query.AsNoTracking();
         }
 
-        var item = query.FirstOrDefault();
-        return item;
+        return query.FirstOrDefault();
     }
 
     #endregion
@@ -641,8 +616,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3>(BaseEntityContext
             query = query.AsNoTracking();
         }
 
-        var task = query.FirstOrDefaultAsync(cancellationToken ?? CancellationToken.None);
-        return task;
+        return query.FirstOrDefaultAsync(cancellationToken ?? CancellationToken.None);
     }
 
     #endregion
@@ -653,8 +627,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3>(BaseEntityContext
 
     private TEntry? FindAdded(TPk1 pk1, TPk2 pk2, TPk3 pk3) {
         var query = QueryAddedByPk(pk1, pk2, pk3);
-        var item = query.FirstOrDefault();
-        return item;
+        return query.FirstOrDefault();
     }
 
 
@@ -760,8 +733,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3>(BaseEntityContext
     /// pk1 to pk3 are unused by default; derived classes set the key properties.
     /// </summary>
     protected virtual TEntry CreateDefault(TPk1 pk1, TPk2 pk2, TPk3 pk3) {
-        var item = Add(new TEntry());
-        return item;
+        return Add(new TEntry());
     }
 
     #endregion
@@ -775,13 +747,11 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2, TPk3>(BaseEntityContext
 
     private IEnumerable<TEntry> QueryAddedByPk(TPk1 pk1, TPk2 pk2, TPk3 pk3) {
         var predicate = ByPk(pk1, pk2, pk3).Compile();
-        var query = Added().Where(predicate);
-        return query;
+        return Added().Where(predicate);
     }
 
     private IQueryable<TEntry> QueryByPk(TPk1 pk1, TPk2 pk2, TPk3 pk3) {
-        var query = DbSet.Where(ByPk(pk1, pk2, pk3));
-        return query;
+        return DbSet.Where(ByPk(pk1, pk2, pk3));
     }
 
     #endregion
@@ -803,8 +773,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2>(BaseEntityContext dbCon
     [Obsolete("Please use 'AnyAsync'")]
     public bool Any(TPk1 pk1, TPk2 pk2) {
         var query = QueryByPk(pk1, pk2);
-        bool exist = query.Any();
-        return exist;
+        return query.Any();
     }
 
     #endregion
@@ -817,8 +786,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2>(BaseEntityContext dbCon
     /// </summary>
     public Task<bool> AnyAsync(TPk1 pk1, TPk2 pk2, CancellationToken? cancellationToken = default) {
         var query = QueryByPk(pk1, pk2);
-        var task = query.AnyAsync(cancellationToken ?? CancellationToken.None);
-        return task;
+        return query.AnyAsync(cancellationToken ?? CancellationToken.None);
     }
 
     #endregion
@@ -835,8 +803,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2>(BaseEntityContext dbCon
     [Obsolete("Please use 'CountAsync'")]
     public int Count(TPk1 pk1, TPk2 pk2) {
         var query = QueryByPk(pk1, pk2);
-        int count = query.Count();
-        return count;
+        return query.Count();
     }
 
     #endregion
@@ -849,8 +816,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2>(BaseEntityContext dbCon
     /// </summary>
     public Task<int> CountAsync(TPk1 pk1, TPk2 pk2, CancellationToken? cancellationToken = default) {
         var query = QueryByPk(pk1, pk2);
-        var task = query.CountAsync(cancellationToken ?? CancellationToken.None);
-        return task;
+        return query.CountAsync(cancellationToken ?? CancellationToken.None);
     }
 
     #endregion
@@ -871,8 +837,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2>(BaseEntityContext dbCon
             query = query.AsNoTracking();
         }
 
-        var item = query.FirstOrDefault();
-        return item;
+        return query.FirstOrDefault();
     }
 
     #endregion
@@ -889,8 +854,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2>(BaseEntityContext dbCon
             query = query.AsNoTracking();
         }
 
-        var task = query.FirstOrDefaultAsync(cancellationToken ?? CancellationToken.None);
-        return task;
+        return query.FirstOrDefaultAsync(cancellationToken ?? CancellationToken.None);
     }
 
     #endregion
@@ -901,8 +865,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2>(BaseEntityContext dbCon
 
     private TEntry? FindAdded(TPk1 pk1, TPk2 pk2) {
         var query = QueryAddedByPk(pk1, pk2);
-        var item = query.FirstOrDefault();
-        return item;
+        return query.FirstOrDefault();
     }
 
 
@@ -1007,8 +970,7 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2>(BaseEntityContext dbCon
     /// Keys are ignored by default; override to set them so ByPk matches the new entry.
     /// </summary>
     protected virtual TEntry CreateDefault(TPk1 pk1, TPk2 pk2) {
-        var item = Add(new TEntry());
-        return item;
+        return Add(new TEntry());
     }
 
     #endregion
@@ -1022,13 +984,11 @@ public abstract class BaseRepository<TEntry, TPk1, TPk2>(BaseEntityContext dbCon
 
     private IEnumerable<TEntry> QueryAddedByPk(TPk1 pk1, TPk2 pk2) {
         var predicate = ByPk(pk1, pk2).Compile();
-        var query = Added().Where(predicate);
-        return query;
+        return Added().Where(predicate);
     }
 
     private IQueryable<TEntry> QueryByPk(TPk1 pk1, TPk2 pk2) {
-        var query = DbSet.Where(ByPk(pk1, pk2));
-        return query;
+        return DbSet.Where(ByPk(pk1, pk2));
     }
 
     #endregion
